@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Threading;
 
-using ICSharpCode.SharpZipLibPridelio.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 using NCommon;
 using Logger;
