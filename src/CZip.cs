@@ -68,9 +68,15 @@ namespace NZip
 		/// </summary>
 		public void ThreadZip ()
 		{
-			// Unlike ThreadUnZip, there is no catch here: when Zip throws on failure the callback
-			// is not invoked and the exception ends the thread.
-			TError _Error = Zip (FFileZip, FFileSource, FEnumerator);
+			TError _Error;
+			try
+			{
+				_Error = Zip (FFileZip, FFileSource, FEnumerator);
+			}
+			catch
+			{
+				_Error   = TError.errorAbort;
+			}
 
 			if (FCallBackDelegate != null)
 				FCallBackDelegate (_Error);

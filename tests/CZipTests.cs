@@ -119,6 +119,10 @@ namespace NZip.Tests
 			TaskCompletionSource<TError> _missing = new TaskCompletionSource<TError> ();
 			new CZip (PathOf ("none.zip"), PathOf ("y"), null, new ZipCallBack (e => _missing.SetResult (e))).AsyncUnZip ();
 			Assert.Equal (TError.errorAbort, await _missing.Task);
+
+			TaskCompletionSource<TError> _failed = new TaskCompletionSource<TError> ();
+			new CZip (PathOf ("bad.zip"), string.Empty, new ArrayList { PathOf ("nothing") }, new ZipCallBack (e => _failed.SetResult (e))).AsyncZip ();
+			Assert.Equal (TError.errorAbort, await _failed.Task);
 		}
 
 		[Fact]
