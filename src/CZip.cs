@@ -118,9 +118,8 @@ namespace NZip
 				string _entryName   = (((aSourceFolder.Length > 0)?aSourceFolder + "/":string.Empty)) + _fi.Name;
 				ZipEntry _ent       = new ZipEntry (_entryName);
 				
-				FileStream _fs       = new FileStream (FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-				// When this returns, the stream is left open and no entry has been written for the
-				// file.
+				using FileStream _fs       = new FileStream (FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+				// When this returns, no entry has been written for the file.
 				if (!_fs.CanRead)
 				{
 					LoggerClient.Log.LogError ("NZip", new string[]{"Cannot read " + FileName + ", containing file is locked!"});
@@ -213,7 +212,7 @@ namespace NZip
 			}
 			try 
 			{
-				ZipOutputStream _zipstream = new ZipOutputStream (File.Create (aFileZip));
+				using ZipOutputStream _zipstream = new ZipOutputStream (File.Create (aFileZip));
                 foreach (object _objElement in aFileOrDirArrayList)
 				{
 					string _sFileOrDirName = _objElement.ToString();

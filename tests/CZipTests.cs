@@ -130,6 +130,8 @@ namespace NZip.Tests
 		{
 			string _log = CaptureError (() => Assert.ThrowsAny<Exception> (() => CZip.Zip (PathOf ("bad.zip"), string.Empty, new ArrayList { PathOf ("nothing") })));
 			Assert.Contains ("ERROR NZip: Zip operation failed.", _log);
+			Write ("t.txt", "tau");
+			Assert.Equal (TError.errorNone, CZip.Zip (PathOf ("bad.zip"), string.Empty, new ArrayList { PathOf ("t.txt") }));
 			_log = CaptureError (() => Assert.ThrowsAny<Exception> (() => CZip.UnZip (PathOf ("none.zip"), PathOf ("x"))));
 			Assert.Contains ("ERROR NZip: Unzip operation failed.", _log);
 		}
