@@ -115,7 +115,7 @@ namespace NZip
 				FileInfo _fi        = new FileInfo (FileName);
 				// Entry names use "/" whatever the local separator is. For example, folder "docs"
 				// and file "a.txt" give "docs/a.txt", while an empty folder gives just "a.txt".
-				string _entryName   = (((aSourceFolder.Length > 0)?aSourceFolder + "/":string.Empty)) + _fi.Name;
+				string _entryName   = ((aSourceFolder.Length > 0)?aSourceFolder + "/":string.Empty) + _fi.Name;
 				ZipEntry _ent       = new ZipEntry (_entryName);
 				
 				using FileStream _fs       = new FileStream (FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -287,16 +287,14 @@ namespace NZip
 		/// </param>
 		static public TError Zip (string zipFileName, string sourceFileName, IEnumerable aArrayList)
 		{
-			bool _bErr = (!PackOrExtractZIP (aArrayList, zipFileName, false));
-			if (_bErr)
+			if (!PackOrExtractZIP (aArrayList, zipFileName, false))
 			{
 				LoggerClient.Log.LogError ("NZip", new string[]{"Zip operation failed."});
 				// Failure is signalled by throwing, so errorNone is the only value this method
 				// returns.
 				throw new Exception ("Failed to zip item " + zipFileName);
 			}
-			TError _sts = TError.errorNone;
-			return _sts;
+			return TError.errorNone;
 		}
 		/// <summary>
 		/// cette méthode extrait le contenu d'un fichier archive zip dans le dossier indiqué
@@ -310,15 +308,13 @@ namespace NZip
 		{
 			ArrayList aArr = new ArrayList();
 			aArr.Add (zipFileName);
-			bool _bErr = (!PackOrExtractZIP (aArr, sourceFolder, true));
-			if (_bErr)
+			if (!PackOrExtractZIP (aArr, sourceFolder, true))
 			{
 				LoggerClient.Log.LogError ("NZip", new string[]{"Unzip operation failed."});
 				LoggerClient.Log.LogError ("NZip", new string[]{"Failed to unzip zip file :" + zipFileName + " to destination :" + sourceFolder});
 				throw new Exception ("Failed to unzip zip file :" + zipFileName + " to destination :" + sourceFolder);
 			}
-			TError _sts = TError.errorNone;
-			return _sts;
+			return TError.errorNone;
 		}
 		#endregion static methods
 	}
