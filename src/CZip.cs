@@ -203,9 +203,9 @@ namespace NZip
 
 
 
-		static private bool PackZipFile (IEnumerable aFileOrDirArrayList, string aFileZip, bool bAppend)
+		static private bool PackZipFile (IEnumerable aFileOrDirArrayList, string aFileZip, bool aOverwrite)
 		{
-			if (File.Exists (aFileZip) && (!bAppend))
+			if (File.Exists (aFileZip) && (!aOverwrite))
 			{
 				LoggerClient.Log.LogWarning ("NZip", new string[]{"Zip file " + aFileZip + " already exists!"});
 				return false;
@@ -264,7 +264,7 @@ namespace NZip
 			}
 			else
 			{
-				// Append is passed as true, so the "already exists" check in PackZipFile never
+				// Overwrite is passed as true, so the "already exists" check in PackZipFile never
 				// applies on this path and an existing archive is overwritten by File.Create.
 				if (!PackZipFile (enumerator, destinationFolder, true))
 					return false;
