@@ -162,9 +162,9 @@ namespace NZip
 					PackFile (aSourceFolder, FileName, aZipOutputStream);
 				}
 
-				foreach(string aFolderName in Directory.GetDirectories (FolderName))
+				foreach(string _subFolderName in Directory.GetDirectories (FolderName))
 				{
-					FileInfo _fi			= new FileInfo (aFolderName);
+					FileInfo _fi			= new FileInfo (_subFolderName);
 					string _newSourceFolder = ((aSourceFolder.Length > 0)?aSourceFolder + "/":string.Empty) + _fi.Name;
 					// The trailing "/" marks the entry as a directory, so empty subfolders still
 					// appear in the archive.
@@ -172,7 +172,7 @@ namespace NZip
 					ZipEntry _ent = new ZipEntry (_entryName);
 					aZipOutputStream.PutNextEntry (_ent);
 					aZipOutputStream.Flush();
-					PackDirectory (_newSourceFolder, aFolderName, aZipOutputStream);
+					PackDirectory (_newSourceFolder, _subFolderName, aZipOutputStream);
 				}
 
 			}
@@ -306,9 +306,9 @@ namespace NZip
 		/// </param>
 		static public TError UnZip (string zipFileName, string sourceFolder)
 		{
-			ArrayList aArr = new ArrayList();
-			aArr.Add (zipFileName);
-			if (!PackOrExtractZIP (aArr, sourceFolder, true))
+			ArrayList _zipFiles = new ArrayList();
+			_zipFiles.Add (zipFileName);
+			if (!PackOrExtractZIP (_zipFiles, sourceFolder, true))
 			{
 				LoggerClient.Log.LogError ("NZip", new string[]{"Unzip operation failed."});
 				LoggerClient.Log.LogError ("NZip", new string[]{"Failed to unzip zip file :" + zipFileName + " to destination :" + sourceFolder});
